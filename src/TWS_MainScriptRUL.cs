@@ -277,9 +277,9 @@ namespace Telvirex.Script
         /// The device-number lists are cached in a static dictionary shared by every instance,
         /// keyed by this instance's _domainGuid. The domainGuid argument is only parsed: a value
         /// that is not a GUID throws, and the method returns false. When the cached list is empty,
-        /// this call starts a fetch and returns false without looking at the fetched numbers. Only
-        /// later calls see them. If the service returns no numbers, the list stays empty and every
-        /// call fetches again.
+        /// this call starts a fetch, waits up to 500 ms for it, and answers from the list then; a
+        /// fetch still running after that answers false here and serves later calls. If the service
+        /// returns no numbers, the list stays empty and every call fetches again.
         /// </summary>
         bool IsDeviceNumberInMediaDevicesList(string domainGuid, string deviceNumber)
         {
@@ -336,9 +336,12 @@ namespace Telvirex.Script
                     Task initTask = new Task(actionInit, _domainGuid);
 
                     initTask.Start();
-                    // Waits at most 500 ms; the fetch may finish after this method has returned,
-                    // and its result then serves later calls only.
+                    // Waits at most 500 ms, then answers from the numbers fetched so far.
                     initTask.Wait(500);
+                    lock (_domainDevicesNumberDic)
+                    {
+                        result = _domainDevicesNumberDic[_domainGuid].Contains(deviceNumber);
+                    }
                 }
             }
             catch (Exception ex)

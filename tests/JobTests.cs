@@ -40,5 +40,13 @@ namespace Telvirex.Tests
         {
             Assert.Matches("PBX: call .* diverted from 1001 to 1009", Call("1001", "1500"));
         }
+
+        [Fact]
+        public void CallFromMediaChannelIsNotActedOnInFreshDomain()
+        {
+            string trace = Call("2001", "3901", data: "mediaserver.json");
+            Assert.Contains("Script aborted - it's a call from Mediaserver", trace);
+            Assert.DoesNotContain("PBX:", trace);
+        }
     }
 }
