@@ -162,7 +162,13 @@ namespace Telvirex.TWS.Proxies.Common
 
         CGenericMediaDeviceEvent[] Event(string id, bool success, EGenericMediaDeviceEventType type)
         {
-            return new[] { new CGenericMediaDeviceEvent { _success = success, _eventType = type, _cco = TWS_QueryCCo(id) } };
+            return new[] { new CGenericMediaDeviceEvent { _success = success, _eventType = type, _cco = Copy(Channel(id)) } };
+        }
+
+        static CGenericCCo Copy(CChannel channel)
+        {
+            CGenericCCo call = new CGenericCCo { m_ccoId = channel.CallId, m_ccoState = channel.State, m_Connections = channel.Legs.ToArray() };
+            return JsonSerializer.Deserialize<CGenericCCo>(JsonSerializer.Serialize(call, CContext.JsonOptions), CContext.JsonOptions);
         }
 
         public ECCoState TWS_GetDeviceState(string id)
@@ -174,8 +180,7 @@ namespace Telvirex.TWS.Proxies.Common
         public CGenericCCo TWS_QueryCCo(string id)
         {
             CChannel channel = Channel(id);
-            CGenericCCo call = new CGenericCCo { m_ccoId = channel.CallId, m_ccoState = channel.State, m_Connections = channel.Legs.ToArray() };
-            CGenericCCo copy = JsonSerializer.Deserialize<CGenericCCo>(JsonSerializer.Serialize(call, CContext.JsonOptions), CContext.JsonOptions);
+            CGenericCCo copy = Copy(channel);
             foreach (CGenericConnection leg in channel.Legs.Skip(1).Where(l => l.m_currentState == EConnectionState.DELIVERED))
             {
                 leg.m_currentState = EConnectionState.ESTABLISHED;
@@ -217,7 +222,7 @@ namespace Telvirex.TWS.Proxies.Common
         public int TWS_TransferCallActive(string id)
         {
             CChannel channel = Channel(id);
-            CGenericCCo call = new CGenericCCo { m_Connections = channel.Legs.ToArray() };
+            CGenericCCo call = Copy(channel);
             int held = CGenericCCo.GetIndexOfHeldConnection(call), active = CGenericCCo.GetIndexOfActiveConnection(call);
             if (held < 0 || active < 0)
             {
