@@ -796,7 +796,7 @@ namespace Telvirex.Script
                 if (!clearConn && rule.ForwardToVoiceMail)
                 {
                     string[] mediaServices = CContext.Controllers.Authorizations.GetAuthorizedUsersGuidsBySomething(CTwsApplicationsGuids.MAL, EGuidType.USER);
-                    List<string> authorizedUsersGuid = new List<string>(mediaServices);
+                    List<string> authorizedUsersGuid = mediaServices == null ? null : new List<string>(mediaServices);
 
                     string userId = string.Empty;
 
@@ -964,7 +964,7 @@ namespace Telvirex.Script
 
                                 // The extra announcement is only played when the rule's file is
                                 // not the default simple announcement.
-                                if (rule.ForwardMediaFile.Guid != simple.Guid)
+                                if (simple == null || rule.ForwardMediaFile.Guid != simple.Guid)
                                 {
                                     System.Threading.Thread.Sleep(500);
 
@@ -1931,6 +1931,7 @@ namespace Telvirex.Script
                 {
                     break;
                 }
+                forwardRule = null;
                 CResult<CRule> res = CContext.Controllers.Rules.FindTheRuleForRULScript(origContactGuid, _theDate, callingDevForward, callingDevForward2, _userNumType);
                 if (res != null && ((CResult)res).Ok)
                     forwardRule = res.Result;

@@ -130,9 +130,10 @@ namespace Telvirex.TWS.Context
 
     public class CAuthorizationsController
     {
+        /// <summary>The user guids listed for the application; null when the data file gives it no list.</summary>
         public string[] GetAuthorizedUsersGuidsBySomething(string appGuid, EGuidType type)
         {
-            return CContext.Data.Authorizations.TryGetValue(appGuid, out List<string> users) ? users.ToArray() : new string[0];
+            return CContext.Data.Authorizations.TryGetValue(appGuid, out List<string> users) ? users?.ToArray() : new string[0];
         }
     }
 

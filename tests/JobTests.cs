@@ -182,6 +182,7 @@ namespace Telvirex.Tests
         public void VoicemailNotAuthorisedUsesFacilityPrefixElseDivertsDirectly()
         {
             Assert.Contains("1500 transferred to *341006", Call("1006", "1500", d => d.Authorizations["MAL"].Clear()));
+            Assert.Contains("1500 transferred to *341006", Call("1006", "1500", d => d.Authorizations["MAL"] = null));
             string noPrefix = Call("1006", "1500", d =>
             {
                 d.Authorizations["MAL"].Clear();
@@ -197,6 +198,8 @@ namespace Telvirex.Tests
         public void PresetAnnouncementIsFollowedByUsersOwn()
         {
             InOrder(Call("1007", "1500"), "play sounds/preset_absent.wav", "play sounds/1007_absent.wav", "1500 transferred to 1009");
+            string noSimplePreset = Call("1007", "1500", d => d.MediaFiles.RemoveAll(f => f.Path == "sounds/preset_simple.wav"));
+            InOrder(noSimplePreset, "play sounds/preset_absent.wav", "play sounds/1007_absent.wav", "1500 transferred to 1009");
         }
 
         [Fact]
