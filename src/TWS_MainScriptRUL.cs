@@ -40,8 +40,6 @@ namespace Telvirex.Script
             }
         }
 
-        #region P1 Addition
-
         int _connIdex;
         
         public string _callerNber;        
@@ -87,14 +85,11 @@ namespace Telvirex.Script
         /// Shared by all instances in the process: domain guid to media server device numbers.
         /// </summary>
         static Dictionary<string, List<string>> _domainDevicesNumberDic;
-        #endregion
 
-        #region P5 Addition
         EProtocol _userDefaultProtocole;
         EMediaProtocol _userDefaultMediaProtocole;
         bool _startDelete = false;
         string FileToRecMp3, FileToRecWav, FileToRecSpx, FileToRecStored;
-        #endregion
 
         public TWS_MainScriptRUL()
         {
@@ -104,7 +99,6 @@ namespace Telvirex.Script
             }
         }
 
-        #region P1 Methods
         /// <summary>
         /// Reads the call id, state, device, direction, connection id, caller and last redirecting
         /// user from one connection of the live call. connIndex must be a valid index into
@@ -1896,7 +1890,6 @@ namespace Telvirex.Script
                 TWS_Logger.ClTrace.WriteLine("usrDev=" + _device + "-contactNber=" + _callerNber + " - Exception: {0}\n{1}\n{2}", Ex.Message, Ex.Source, Ex.StackTrace);
             }
         }
-        #endregion
 
         #region AddedForRULES
 

@@ -65,7 +65,7 @@ namespace Telvirex.Tests
             }
         }
 
-        // 1. Immediate forward
+        // Immediate forward
 
         [Fact]
         public void ImmediateRuleDivertsAtOnceToForwardNumber()
@@ -83,7 +83,7 @@ namespace Telvirex.Tests
             Assert.DoesNotContain("PBX:", Call("1001", "15000", d => d.Domains[0].DialingPlan = null));
         }
 
-        // 2. No-reply forward
+        // No-reply forward
 
         [Fact]
         public void NoReplyDivertsAfterWaitWhileStillRinging()
@@ -99,7 +99,7 @@ namespace Telvirex.Tests
             Assert.DoesNotContain("PBX:", trace);
         }
 
-        // 3. Busy forward
+        // Busy forward
 
         [Fact]
         public void BusyDivertsWhenDeviceHoldsAnotherCall()
@@ -115,7 +115,7 @@ namespace Telvirex.Tests
             Assert.DoesNotContain("PBX:", trace);
         }
 
-        // 4. Announcement then transfer
+        // Announcement then transfer
 
         [Fact]
         public void AnnouncementIsPlayedThenCallerTransferred()
@@ -158,7 +158,7 @@ namespace Telvirex.Tests
             Assert.DoesNotContain("MEDIA 39", trace);
         }
 
-        // 5. Announcement then hang up
+        // Announcement then hang up
 
         [Fact]
         public void VoiceTransferPlaysThenClears()
@@ -168,7 +168,7 @@ namespace Telvirex.Tests
             Assert.DoesNotContain("transferred", trace);
         }
 
-        // 6. Announcement then voicemail
+        // Announcement then voicemail
 
         [Fact]
         public void VoicemailScriptTakesTheChannelAfterAnnouncement()
@@ -192,7 +192,7 @@ namespace Telvirex.Tests
             Assert.DoesNotContain("MEDIA 39", noPrefix);
         }
 
-        // 7. Preset announcement
+        // Preset announcement
 
         [Fact]
         public void PresetAnnouncementIsFollowedByUsersOwn()
@@ -217,7 +217,7 @@ namespace Telvirex.Tests
             Assert.Contains("transferred to 1009", toUserFile);
         }
 
-        // 8. Failed transfer
+        // Failed transfer
 
         [Fact]
         public void FailedTransferTriesEmergencyNumberThenAnnouncesAndClears()
@@ -236,7 +236,7 @@ namespace Telvirex.Tests
             Assert.DoesNotContain("CorspNotAvailEndComm", trace);
         }
 
-        // 9. Red list
+        // Red list
 
         [Fact]
         public void RedListedCallerSkipsAnnouncement()
@@ -253,7 +253,7 @@ namespace Telvirex.Tests
             InOrder(trace, "diverted from 1004 to 3901", "play sounds/closed.wav", "0611111111 transferred to 1009");
         }
 
-        // 10. Circular forward
+        // Circular forward
 
         [Fact]
         public void CircularForwardIsNotApplied()
@@ -274,7 +274,7 @@ namespace Telvirex.Tests
             Assert.False(script.DectectCircularForward("1001", "1500", null));
         }
 
-        // 11. Guards
+        // Guards
 
         [Fact]
         public void CallFromMediaChannelIsNotActedOnInFreshDomain()
@@ -298,7 +298,7 @@ namespace Telvirex.Tests
             Assert.DoesNotContain("PBX:", noTicks);
         }
 
-        // 12. The public calls
+        // The public calls
 
         [Fact]
         public void ScriptGetParametersGivesEachKeyItsOwnValue()
