@@ -40,7 +40,7 @@ namespace Telvirex.Script
             }
         }
 
-        int _connIdex;
+        int _connIndex;
         
         public string _callerNber;        
         public string _callerNberGuid;
@@ -213,7 +213,7 @@ namespace Telvirex.Script
                 else if (p.IndexOf("ConnIndex") >= 0)
                 {
                     parameter = p.Split("=".ToCharArray());
-                    _connIdex = Convert.ToInt32(parameter[1]);
+                    _connIndex = Convert.ToInt32(parameter[1]);
                 }
                 else if (p.IndexOf("RedList") >= 0)
                 {
@@ -232,7 +232,7 @@ namespace Telvirex.Script
             TWS_Logger.ClTrace.WriteLine("m_User2: {0}", _contactNberWhoDivert);
             TWS_Logger.ClTrace.WriteLine("m_UserGuid= {0}", _userGuid);
             TWS_Logger.ClTrace.WriteLine("m_DomainGuid= {0}", _domainGuid);
-            TWS_Logger.ClTrace.WriteLine("m_connIdex= {0}", _connIdex);
+            TWS_Logger.ClTrace.WriteLine("m_connIdex= {0}", _connIndex);
             TWS_Logger.ClTrace.WriteLine("m_redList= {0}", _redList);
         }
 
@@ -363,7 +363,7 @@ namespace Telvirex.Script
             CRule rule = null;
             CResult<CRule> res;
             int error;
-            string[] mediaServices;
+            string[] authorizedGuids;
             List<string> authorizedUsersGuid = null;
 
             TWS_Logger.ClTrace.WriteLine("");
@@ -375,11 +375,11 @@ namespace Telvirex.Script
             {
                 if (cco != null)
                 {
-                    // The string parameters are read first because they set _connIdex, which picks
+                    // The string parameters are read first because they set _connIndex, which picks
                     // the connection used for the live call object. Values found on the call
                     // object then replace the parsed ones.
                     ScriptGetParameters(parameters);
-                    ScriptGetParameters(_connIdex, cco);
+                    ScriptGetParameters(_connIndex, cco);
                 }
                 else
                 {
@@ -395,11 +395,11 @@ namespace Telvirex.Script
 
                 _app = CTwsApplicationsGuids.Parse(CTwsApplicationsGuids.RUL);
                 // Check that the agent is authorized for this service
-                mediaServices = CContext.Controllers.Authorizations.GetAuthorizedUsersGuidsBySomething(CTwsApplicationsGuids.RUL, EGuidType.USER);
+                authorizedGuids = CContext.Controllers.Authorizations.GetAuthorizedUsersGuidsBySomething(CTwsApplicationsGuids.RUL, EGuidType.USER);
 
-                if (mediaServices != null)
+                if (authorizedGuids != null)
                 {
-                    authorizedUsersGuid = new List<string>(mediaServices);
+                    authorizedUsersGuid = new List<string>(authorizedGuids);
                 }
                 if (authorizedUsersGuid != null && authorizedUsersGuid.Count > 0)
                 {
@@ -789,8 +789,8 @@ namespace Telvirex.Script
                 // cleared, because no transfer follows in that case.
                 if (!clearConn && rule.ForwardToVoiceMail)
                 {
-                    string[] mediaServices = CContext.Controllers.Authorizations.GetAuthorizedUsersGuidsBySomething(CTwsApplicationsGuids.MAL, EGuidType.USER);
-                    List<string> authorizedUsersGuid = mediaServices == null ? null : new List<string>(mediaServices);
+                    string[] authorizedGuids = CContext.Controllers.Authorizations.GetAuthorizedUsersGuidsBySomething(CTwsApplicationsGuids.MAL, EGuidType.USER);
+                    List<string> authorizedUsersGuid = authorizedGuids == null ? null : new List<string>(authorizedGuids);
 
                     string userId = string.Empty;
 
@@ -1911,15 +1911,15 @@ namespace Telvirex.Script
 
             for (int i = 0; i < _CIRCULARLEVEL; i++)
             {
-                CContact[] ccosTmp = CContext.Controllers.Contacts.GetByPhoneNumber(currDev, _domainGuid, true);
+                CContact[] contacts = CContext.Controllers.Contacts.GetByPhoneNumber(currDev, _domainGuid, true);
                 // An unknown number, a contact without a Guid, or no rule ends the chain as not
                 // circular.
-                if (ccosTmp == null || ccosTmp.Length <= 0)
+                if (contacts == null || contacts.Length <= 0)
                 {
                     break;
                 }
 
-                origContactGuid = ccosTmp[0].Guid;
+                origContactGuid = contacts[0].Guid;
                 if (origContactGuid == null || origContactGuid == string.Empty)
                 {
                     break;
