@@ -930,13 +930,13 @@ namespace Telvirex.Script
                             {
                                 CResult<CMediaFile> res = CContext.Controllers.MediaFiles.GetMediaInfo(rule.ForwardMediaFile.MediaReferenceGuid);
 
-                                if (res != null && ((CResult)res).Ok)
+                                if (res != null && res.Ok)
                                 {
                                     referencedAnnouncement = res.Result;
                                 }
                                 else if (res!=null)
                                 {
-                                    TWS_Logger.ClTrace.WriteLine("Get Referenced Announcement({0})-> err {1}", _userGuid, ((CResult)res).ErrorMessage);
+                                    TWS_Logger.ClTrace.WriteLine("Get Referenced Announcement({0})-> err {1}", _userGuid, res.ErrorMessage);
                                 }
                             }
                             // For a referencing file, the extra announcement is played only if the
@@ -947,13 +947,13 @@ namespace Telvirex.Script
                             {
                                 CMediaFile simple = null;
                                 CResult<CMediaFile> res = CContext.Controllers.MediaFiles.GetDefaultTELVIREXAnnouncement(_userGuid, "", true);
-                                if (res != null && ((CResult)res).Ok)
+                                if (res != null && res.Ok)
                                 {
                                     simple = res.Result;
                                 }
                                 else if (res!=null)
                                 {
-                                    TWS_Logger.ClTrace.WriteLine("GetDefaultTELVIREXAnnouncement({0})-> simple - err {1}", _userGuid, ((CResult)res).ErrorMessage);
+                                    TWS_Logger.ClTrace.WriteLine("GetDefaultTELVIREXAnnouncement({0})-> simple - err {1}", _userGuid, res.ErrorMessage);
                                 }
 
                                 // The extra announcement is only played when the rule's file is
@@ -966,13 +966,13 @@ namespace Telvirex.Script
                                     // The user's announcement is looked up with the rule file's
                                     // State.
                                     res = CContext.Controllers.MediaFiles.GetDefaultUserTELVIREXAnnouncement(_userGuid, rule.ForwardMediaFile.State, true);
-                                    if (res != null && ((CResult)res).Ok)
+                                    if (res != null && res.Ok)
                                     {
                                         userFirstLast = res.Result;
                                     }
                                     else if (res!=null)
                                     {
-                                        TWS_Logger.ClTrace.WriteLine("GetDefaultUserTELVIREXAnnouncement({0})-> simple - err {1}", _userGuid, ((CResult)res).ErrorMessage);
+                                        TWS_Logger.ClTrace.WriteLine("GetDefaultUserTELVIREXAnnouncement({0})-> simple - err {1}", _userGuid, res.ErrorMessage);
                                     }
 
                                     if (userFirstLast != null && !string.IsNullOrEmpty(userFirstLast.Path))
@@ -1816,7 +1816,7 @@ namespace Telvirex.Script
             string kPath;
 
             CResult<CMediaFile> announce = CContext.Controllers.MediaFiles.GetTelvirexMediaByName(name, _userGuid, string.Empty);
-            if (announce != null && announce.Result != null && ((CResult)announce).Ok)
+            if (announce != null && announce.Result != null && announce.Ok)
             {
                 kPath = announce.Result.Path;
             }
@@ -1926,10 +1926,10 @@ namespace Telvirex.Script
                 }
                 forwardRule = null;
                 CResult<CRule> res = CContext.Controllers.Rules.FindTheRuleForRULScript(origContactGuid, _theDate, callingDevForward, callingDevForward2, _userNumType);
-                if (res != null && ((CResult)res).Ok)
+                if (res != null && res.Ok)
                     forwardRule = res.Result;
                 else if (res !=null)
-                    TWS_Logger.CLogger.Warn("usrDev=" + _device + "-contactNber=" + _callerNber + " - No rule for this user cause " + ((CResult)res).ErrorMessage);
+                    TWS_Logger.CLogger.Warn("usrDev=" + _device + "-contactNber=" + _callerNber + " - No rule for this user cause " + res.ErrorMessage);
                 if (forwardRule == null)
                     break;
 
