@@ -480,8 +480,7 @@ namespace Telvirex.Script
                 if (res != null)
                     rule = res.Result;
 
-                DateTime t3 = DateTime.Now;
-                tick2 = t3.Ticks;
+                tick2 = DateTime.Now.Ticks;
                 // Logs the time from the tick passed in parameters up to now, in milliseconds.
                 TWS_Logger.ClTrace.WriteLine("usrDev=" + _device + "-contactNber=" + _callerNber + " -  Durée = {0} ms", new TimeSpan(tick2 - tick1).TotalMilliseconds);
 
@@ -862,8 +861,7 @@ namespace Telvirex.Script
                     CGenericMediaDeviceEvent[] genAnswerEvt = CContext.Services.Media(_domainGuid).TWS_WaitForACallEvent(_msrId, EConnectionState.DELIVERED, 10000);
                     if (genAnswerEvt == null || genAnswerEvt.Length <= 0 || !genAnswerEvt[0]._success)
                     {
-                        error = -1;
-                        return error;
+                        return -1;
                     }
 
                     TWS_Logger.ClTrace.WriteLine("usrDev=" + _device + "-contactNber=" + _callerNber + " - TWS_AnswerCallQueuedAndWaitForEstablished");
@@ -903,8 +901,7 @@ namespace Telvirex.Script
                                     if (ev != null && ev.Length > 0 && ev[0] != null && !ev[0]._success && ev[0]._eventType == EGenericMediaDeviceEventType.DEVICE_CONNECTION_CLEARED)
                                     {
                                         TWS_Logger.ClTrace.WriteLine("usrDev=" + _device + "-contactNber=" + _callerNber + " - TWS_StartPlay - WaitForVoiceEvent(stopPlay) - no success - clearEvent");
-                                        error = -1000;
-                                        return error;
+                                        return -1000;
                                     }
 
                                     TWS_Logger.ClTrace.WriteLine("usrDev=" + _device + "-contactNber=" + _callerNber + " - TWS_StartPlay - WaitForVoiceEvent(stopPlay) - no success");
@@ -1004,8 +1001,7 @@ namespace Telvirex.Script
                                                         if (ev != null && ev.Length > 0 && ev[0] != null && !ev[0]._success && ev[0]._eventType == EGenericMediaDeviceEventType.DEVICE_CONNECTION_CLEARED)
                                                         {
                                                             TWS_Logger.ClTrace.WriteLine("usrDev=" + _device + "-contactNber=" + _callerNber + " - TWS_StartPlay - WaitForVoiceEvent(stopPlay) - no success - clearEvent");
-                                                            error = -1000;
-                                                            return error;
+                                                            return -1000;
                                                         }
                                                         TWS_Logger.ClTrace.WriteLine("usrDev=" + _device + "-contactNber=" + _callerNber + " - TWS_StartPlay - WaitForVoiceEvent(stopPlay) - no success");
                                                     }
@@ -1180,7 +1176,6 @@ namespace Telvirex.Script
 
                                     if (result == -29 && CGenericCCo.IsOnLikelyHeldState(cco))
                                     {
-                                        int likelyHeldIndex = CGenericCCo.GetIndexOfLikelyHeldConnection(cco);
                                         transferFailed = true;
                                         break;
                                     }
@@ -1496,9 +1491,6 @@ namespace Telvirex.Script
 
                         else if (cco != null && cco.m_Connections != null && cco.m_Connections.Length >= 2)
                         {
-                            string holdedUserGuidTmp = string.Empty;
-                            string mediaUserGuidTmp = string.Empty;
-
                             TWS_Logger.ClTrace.WriteLine("usrDev=" + _device + "-contactNber=" + _callerNber + " - cco.state = {0} - conn[0].state = {1} - conn[1].state = {2}", cco.m_ccoState, cco.m_Connections[0].m_currentState, cco.m_Connections[1].m_currentState);
                             int indexOfHeldConnection = CGenericCCo.GetIndexOfHeldConnection(cco);
                             int indexOfActiveConnection = CGenericCCo.GetIndexOfActiveConnection(cco);
@@ -1513,17 +1505,6 @@ namespace Telvirex.Script
                                 && cco.m_Connections[indexOfActiveConnection].m_currentState != EConnectionState.QUEUED
                                 )
                             {//if ISEstablished  spcific case -coach/conseiller-> supervisor wait 
-                                string heldUserGuid = cco.m_Connections[indexOfHeldConnection].m_connectionId;
-                                if (cco.m_Connections[indexOfHeldConnection].m_Users != null && cco.m_Connections[indexOfHeldConnection].m_Users.Length > 0 && cco.m_Connections[indexOfHeldConnection].m_Users[0] != null)
-                                {
-                                    holdedUserGuidTmp = cco.m_Connections[indexOfHeldConnection].m_Users[0].m_publicUserNumber;
-                                }
-
-                                string activeUserGuid = cco.m_Connections[indexOfActiveConnection].m_connectionId;
-                                if (cco.m_Connections[indexOfActiveConnection].m_Users != null && cco.m_Connections[indexOfActiveConnection].m_Users.Length > 0 && cco.m_Connections[indexOfActiveConnection].m_Users[0] != null)
-                                {
-                                    mediaUserGuidTmp = cco.m_Connections[indexOfActiveConnection].m_Users[0].m_publicUserNumber;
-                                }
                                 int numberOfTry = 0;
                                 int transferResult = -5;
                                 // Retries while the media service returns -5, 2 s apart, for up to
@@ -1687,20 +1668,6 @@ namespace Telvirex.Script
                         if (indexOfActiveConnection > -1 && indexOfHeldConnection > -1 &&
                         cco.m_Connections[indexOfActiveConnection].m_currentState != EConnectionState.HOLDING && cco.m_Connections[indexOfActiveConnection].m_currentState != EConnectionState.HELD)
                         {
-                            string heldUserGuid = cco.m_Connections[indexOfHeldConnection].m_connectionId;
-                            string holdedUserGuidTmp = string.Empty;
-                            if (cco.m_Connections[indexOfHeldConnection].m_Users != null && cco.m_Connections[indexOfHeldConnection].m_Users != null)
-                            {
-                                holdedUserGuidTmp = cco.m_Connections[indexOfHeldConnection].m_Users[0].m_publicUserNumber;
-                            }
-
-                            string activeUserGuid = cco.m_Connections[indexOfActiveConnection].m_connectionId;
-                            string mediaUserGuidTmp = string.Empty;
-                            if (cco.m_Connections[indexOfActiveConnection].m_Users != null && cco.m_Connections[indexOfActiveConnection].m_Users != null)
-                            {
-                                mediaUserGuidTmp = cco.m_Connections[indexOfActiveConnection].m_Users[0].m_publicUserNumber;
-                            }
-
                             tmpResult = CContext.Services.Media(_domainGuid).TWS_TransferCallActive(msrId);
                             TWS_Logger.ClTrace.WriteLine("TransferCall - res = {0}", tmpResult);
                             System.Threading.Thread.Sleep(500);
@@ -2039,8 +2006,6 @@ namespace Telvirex.Script
         /// </summary>
         private CGenericCCo[] TWS_QueryCCosByDevice(string szDevice)
         {
-            CGenericCCo[] result = null;
-
             bool isInList = false;
             foreach (CDevice dev in _userTWSObj.Devices)
             {
@@ -2054,9 +2019,7 @@ namespace Telvirex.Script
             {
                 return null;
             }
-            result = CContext.Services.Toolkit(_domainGuid).TWS_QueryCCosByDevice(GetTokenGuid(), szDevice);
-
-            return result;
+            return CContext.Services.Toolkit(_domainGuid).TWS_QueryCCosByDevice(GetTokenGuid(), szDevice);
         }
 
         private int TWS_SetMessageLight(bool bState)
@@ -2067,8 +2030,7 @@ namespace Telvirex.Script
             {
                 return 0;
             }
-            int res = CContext.Services.Toolkit(_domainGuid).TWS_SetMessageLight(GetTokenGuid(), _device, bState);
-            return res;
+            return CContext.Services.Toolkit(_domainGuid).TWS_SetMessageLight(GetTokenGuid(), _device, bState);
         }
         #endregion
     }
